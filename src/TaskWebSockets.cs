@@ -48,7 +48,7 @@ namespace OmniaWCMService
         #region Public Override Methods
 
         public override string TaskName { get { return "WebSocket Communications"; } }
-        public override string ConnectionsInfo { get { return _sessions.Count.ToString() + " client" + (_sessions.Count == 0 ? string.Empty : "s"); } }
+        public override string ConnectionsInfo { get { return _sessions.Count.ToString() + " client" + (_sessions.Count == 1 ? string.Empty : "s"); } }
 
         public override void Work()
         {

@@ -1,0 +1,26 @@
+using Microsoft.Win32;
+
+namespace OmniaWCMService
+{
+    public enum WindowsRegistrySections
+    {
+        WcmService
+    }
+
+    public class WindowsRegistry
+    {
+        public static WindowsRegistry Instance { get; } = new WindowsRegistry();
+
+        private WindowsRegistry()
+        {
+        }
+
+        public object GetKey(WindowsRegistrySections section, string name)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OmniaWCMService\" + section))
+            {
+                return key?.GetValue(name);
+            }
+        }
+    }
+}

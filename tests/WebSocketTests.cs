@@ -1,0 +1,120 @@
+using Google.Protobuf.WellKnownTypes;
+using Newtonsoft.Json.Linq;
+using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
+
+using System;
+using System.Text;
+
+using Xunit;
+
+namespace OmniaWCMService.Tests
+{
+    public class WebSocketTests : ServiceTest
+    {
+        [Fact]
+        public void UnreadablePortLogsErrorAndServesPingOnDefaultPort()
+        {
+            Start("WS_TCP_PORT=");
+            var client = Connect(port: 8082);
+            client.Send("##ping##");
+            Assert.Equal("##pong##", client.Receive());
+            Assert.Contains("ERROR [WebSocket Communications] Unable to read WS port", Log.ToString());
+        }
+
+        [Fact]
+        public void ConnectionsInfoCountsClients()
+        {
+            Start();
+            Connect();
+            Assert.Equal("1 client", Service.taskWebSockets.ConnectionsInfo);
+            Connect();
+            Assert.Equal("2 clients", Service.taskWebSockets.ConnectionsInfo);
+        }
+
+        [Fact]
+        public void EmergencyReachesOnlyMapDataSessionsOfItsUser()
+        {
+            Start();
+            var map = Connect();
+            var desktop = Connect();
+            var notANumber = Connect();
+            map.SendAndWait("MAPDATA=7");
+            desktop.SendAndWait("DESKTOP=7");
+            notANumber.SendAndWait("MAPDATA=7");
+            notANumber.SendAndWait("MAPDATA=x");
+
+            Service.taskWebSockets.AppendToInbox(new BrokerEmergencyMsg { EmergencyStatus = new EmergencyStatus { UserId = 7, Notification = "fire at 12" } });
+
+            Assert.Equal("fire at 12", map.Receive());
+            Assert.Null(desktop.Receive(500));
+            Assert.Null(notANumber.Receive(500));
+        }
+
+        [Fact]
+        public void NotificationWaitsForItsUserToConnect()
+        {
+            Start();
+            var notifications = new NotificationCollection();
+            notifications.Items.Add(new Notification { UsersId = { 8 } });
+            Service.taskWebSockets.AppendToInbox(new BrokerNotification { Notifications = notifications });
+
+            var desktop = Connect();
+            desktop.Send("DESKTOP=8");
+
+            Assert.Equal(8, (int)JObject.Parse(desktop.Receive())["UsersId"][0]);
+        }
+
+        [Fact]
+        public void SignalGroupDataReachesClientsSubscribedToItsController()
+        {
+            Start();
+            var subscribed = Connect();
+            var other = Connect();
+            subscribed.SendAndWait("00010000002A");
+
+            var collection = new MeasurementCollection();
+            foreach (var state in new[] { 3, 5 })
+            {
+                var measurement = new Measurement { MeasurementTime = Timestamp.FromDateTime(DateTime.UtcNow) };
+                measurement.Samples.Add(new Sample
+                {
+                    Origin = new Origin { Owner = "42" },
+                    Type = new SampleTypeInfo { Type = SampleType.SignalGroupState },
+                    Value = Any.Pack(new AnyInteger { Value = state })
+                });
+                collection.Items.Add(measurement);
+            }
+            Service.taskWebSockets.AppendToInbox(new BrokerSgdMsg { Data = collection });
+
+            var data = JObject.Parse(subscribed.Receive());
+            Assert.Equal(2, (int)data["MessageId"]);
+            Assert.Equal("0000002A02010305" + "0000FF0000000000", (string)data["Body"]);
+            Assert.Null(other.Receive(500));
+        }
+
+        [Fact]
+        public void DiagnosticStatusReachesEveryClient()
+        {
+            Start();
+            var clients = new[] { Connect(), Connect() };
+
+            Service.taskWebSockets.AppendToInbox(new OmniaMsg { bClass = 4, PacketBytes = Encoding.UTF8.GetBytes("controller 5 offline") });
+
+            foreach (var client in clients)
+            {
+                var status = JObject.Parse(client.Receive());
+                Assert.Equal("Diagnostic status message", (string)status["Header"]);
+                Assert.Equal("controller 5 offline", (string)status["Body"]);
+            }
+        }
+
+        [Fact]
+        public void TextThatIsNotHexLogsWarningAndSessionGoesOn()
+        {
+            Start();
+            var client = Connect();
+            client.SendAndWait("not hex");
+            Assert.Contains("WARNING [WebSocket Communications] Unable to parse new message", Log.ToString());
+        }
+    }
+}
