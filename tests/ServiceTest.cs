@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -41,24 +42,40 @@ namespace OmniaWCMService.Tests
             Service.Start();
         }
 
-        protected TestClient Connect(string scheme = "ws", int? port = null)
+        protected TestClient Connect(bool secure = false, int? port = null)
         {
             for (var attempt = 0; ; attempt++)
             {
-                var socket = new ClientWebSocket();
                 try
                 {
-                    socket.ConnectAsync(new Uri($"{scheme}://127.0.0.1:{port ?? Port}"), CancellationToken.None).Wait();
-                    var client = new TestClient(socket);
+                    var client = new TestClient(secure ? ConnectSecure(port ?? Port) : ConnectPlain(port ?? Port));
                     client.Send("##ping##");
                     Assert.Equal("##pong##", client.Receive());
                     return client;
                 }
-                catch (AggregateException) when (attempt < 50)
+                catch (Exception) when (attempt < 50)
                 {
                     Thread.Sleep(100);
                 }
             }
+        }
+
+        private static WebSocket ConnectPlain(int port)
+        {
+            var socket = new ClientWebSocket();
+            socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}"), CancellationToken.None).Wait();
+            return socket;
+        }
+
+        private static WebSocket ConnectSecure(int port)
+        {
+            var stream = new SslStream(new TcpClient("127.0.0.1", port).GetStream(), false, (sender, certificate, chain, errors) => true);
+            stream.AuthenticateAsClient("localhost");
+            var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Version: 13\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+            stream.Write(request, 0, request.Length);
+            var response = new byte[1024];
+            Assert.Contains("101 Switching Protocols", Encoding.ASCII.GetString(response, 0, stream.Read(response, 0, response.Length)));
+            return WebSocketProtocol.CreateFromStream(stream, false, null, TimeSpan.FromSeconds(30));
         }
 
         protected static int FreePort()
@@ -78,11 +95,11 @@ namespace OmniaWCMService.Tests
 
     public class TestClient
     {
-        private readonly ClientWebSocket _socket;
+        private readonly WebSocket _socket;
         private readonly byte[] _buffer = new byte[8192];
         private Task<WebSocketReceiveResult> _receiving;
 
-        public TestClient(ClientWebSocket socket)
+        public TestClient(WebSocket socket)
         {
             _socket = socket;
         }

@@ -12,9 +12,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -208,6 +211,12 @@ namespace SuperWebSocket
                 try
                 {
                     Stream stream = client.GetStream();
+                    if (_config.Security == "Tls")
+                    {
+                        var sslStream = new SslStream(stream);
+                        await sslStream.AuthenticateAsServerAsync(new X509Certificate2(_config.Certificate.FilePath, _config.Certificate.Password), false, SslProtocols.Tls12, false);
+                        stream = sslStream;
+                    }
                     WebSocketHandshake.Accept(stream);
                     var socket = WebSocketProtocol.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(_config.KeepAliveInterval));
                     session = new WebSocketSession(socket, (IPEndPoint)client.Client.RemoteEndPoint);
