@@ -6,16 +6,17 @@ namespace OmniaWCMService
     public class OmniaWCMService
     {
         public TaskWebSockets taskWebSockets;
-        public OmniaWCMServiceCoreTask taskWCM;
+        public TaskWCM taskWCM;
         public OmniaWCMServiceCoreTask taskMessaging;
 
         private Timer _statusTimer;
 
-        private OmniaWCMServiceCoreTask[] Tasks { get { return new OmniaWCMServiceCoreTask[] { taskWebSockets }; } }
+        private OmniaWCMServiceCoreTask[] Tasks { get { return new OmniaWCMServiceCoreTask[] { taskWebSockets, taskWCM }; } }
 
         public void Start()
         {
             taskWebSockets = new TaskWebSockets(this);
+            taskWCM = new TaskWCM(this);
             foreach (var task in Tasks)
                 task.Start();
             _statusTimer = new Timer(state => LogStatus(), null, 60000, 60000);

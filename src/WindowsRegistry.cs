@@ -11,15 +11,20 @@ namespace OmniaWCMService
     {
         public static WindowsRegistry Instance { get; } = new WindowsRegistry();
 
+        private readonly object _lockRegistry = new object();
+
         private WindowsRegistry()
         {
         }
 
         public object GetKey(WindowsRegistrySections section, string name)
         {
-            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OmniaWCMService\" + section))
+            lock (_lockRegistry)
             {
-                return key?.GetValue(name);
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OmniaWCMService\" + section))
+                {
+                    return key?.GetValue(name);
+                }
             }
         }
     }
