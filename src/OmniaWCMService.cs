@@ -7,16 +7,17 @@ namespace OmniaWCMService
     {
         public TaskWebSockets taskWebSockets;
         public TaskWCM taskWCM;
-        public OmniaWCMServiceCoreTask taskMessaging;
+        public TaskMessaging taskMessaging;
 
         private Timer _statusTimer;
 
-        private OmniaWCMServiceCoreTask[] Tasks { get { return new OmniaWCMServiceCoreTask[] { taskWebSockets, taskWCM }; } }
+        private OmniaWCMServiceCoreTask[] Tasks { get { return new OmniaWCMServiceCoreTask[] { taskWebSockets, taskWCM, taskMessaging }; } }
 
         public void Start()
         {
             taskWebSockets = new TaskWebSockets(this);
             taskWCM = new TaskWCM(this);
+            taskMessaging = new TaskMessaging(this);
             foreach (var task in Tasks)
                 task.Start();
             _statusTimer = new Timer(state => LogStatus(), null, 60000, 60000);

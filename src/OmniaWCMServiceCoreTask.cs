@@ -73,19 +73,24 @@ namespace OmniaWCMService
 
         private void Run()
         {
+            Execute(OnStart);
+            while (!_stopRequested)
+            {
+                Execute(Work);
+                Thread.Sleep(10);
+            }
+            Execute(OnStop);
+        }
+
+        private void Execute(Action action)
+        {
             try
             {
-                OnStart();
-                while (!_stopRequested)
-                {
-                    Work();
-                    Thread.Sleep(10);
-                }
-                OnStop();
+                action();
             }
             catch (Exception exc)
             {
-                Error("Task stopped, ex: " + exc.Message);
+                Error(exc.Message);
             }
         }
     }

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using RabbitMQ.Client;
 
 using System;
 using System.IO;
@@ -20,6 +21,7 @@ namespace OmniaWCMService.Tests
     {
         protected static readonly StringWriter Log = new StringWriter();
         protected readonly int Port = FreePort();
+        protected static readonly Lazy<IModel> Broker = new Lazy<IModel>(() => new ConnectionFactory().CreateConnection().CreateModel());
         protected OmniaWCMService Service;
 
         static ServiceTest()
@@ -40,6 +42,22 @@ namespace OmniaWCMService.Tests
             Log.GetStringBuilder().Clear();
             Service = new OmniaWCMService();
             Service.Start();
+            for (var attempt = 0; Service.taskMessaging.ConnectionsInfo != "connected" && attempt < 100; attempt++)
+                Thread.Sleep(50);
+            Broker.Value.QueuePurge("workorder");
+            Broker.Value.QueuePurge("sgdrequest");
+        }
+
+        protected static string Consume(string queue)
+        {
+            for (var attempt = 0; attempt < 50; attempt++)
+            {
+                var result = Broker.Value.BasicGet(queue, true);
+                if (result != null)
+                    return Encoding.UTF8.GetString(result.Body.ToArray());
+                Thread.Sleep(100);
+            }
+            return null;
         }
 
         protected TestClient Connect(bool secure = false, int? port = null)

@@ -1,5 +1,7 @@
+using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
 using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
 using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
 
 using System;
@@ -43,7 +45,7 @@ namespace OmniaWCMService.Tests
             notANumber.SendAndWait("MAPDATA=7");
             notANumber.SendAndWait("MAPDATA=x");
 
-            Service.taskWebSockets.AppendToInbox(new BrokerEmergencyMsg { EmergencyStatus = new EmergencyStatus { UserId = 7, Notification = "fire at 12" } });
+            Broker.Value.BasicPublish(string.Empty, "emergency", null, new EmergencyStatus { UserId = 7, Notification = "fire at 12" }.ToByteArray());
 
             Assert.Equal("fire at 12", map.Receive());
             Assert.Null(desktop.Receive(500));
@@ -56,7 +58,7 @@ namespace OmniaWCMService.Tests
             Start();
             var notifications = new NotificationCollection();
             notifications.Items.Add(new Notification { UsersId = { 8 } });
-            Service.taskWebSockets.AppendToInbox(new BrokerNotification { Notifications = notifications });
+            Broker.Value.BasicPublish(string.Empty, "notification", null, notifications.ToByteArray());
 
             var desktop = Connect();
             desktop.Send("DESKTOP=8");
@@ -65,12 +67,13 @@ namespace OmniaWCMService.Tests
         }
 
         [Fact]
-        public void SignalGroupDataReachesClientsSubscribedToItsController()
+        public void SignalGroupRequestGoesToBrokerAndItsDataReachesOnlyThatClient()
         {
             Start();
             var subscribed = Connect();
             var other = Connect();
             subscribed.SendAndWait("00010000002A");
+            Assert.Equal(@"{""idSender"":42,""IsRequestActive"":true}", Consume("sgdrequest"));
 
             var collection = new MeasurementCollection();
             foreach (var state in new[] { 3, 5 })
@@ -84,7 +87,7 @@ namespace OmniaWCMService.Tests
                 });
                 collection.Items.Add(measurement);
             }
-            Service.taskWebSockets.AppendToInbox(new BrokerSgdMsg { Data = collection });
+            Broker.Value.BasicPublish(string.Empty, "sgd", null, collection.ToByteArray());
 
             var data = JObject.Parse(subscribed.Receive());
             Assert.Equal(2, (int)data["MessageId"]);
@@ -98,7 +101,7 @@ namespace OmniaWCMService.Tests
             Start();
             var clients = new[] { Connect(), Connect() };
 
-            Service.taskWebSockets.AppendToInbox(new OmniaMsg { bClass = 4, PacketBytes = Encoding.UTF8.GetBytes("controller 5 offline") });
+            Broker.Value.BasicPublish(string.Empty, "diagnostic", null, Encoding.UTF8.GetBytes("controller 5 offline"));
 
             foreach (var client in clients)
             {
@@ -106,6 +109,15 @@ namespace OmniaWCMService.Tests
                 Assert.Equal("Diagnostic status message", (string)status["Header"]);
                 Assert.Equal("controller 5 offline", (string)status["Body"]);
             }
+        }
+
+        [Fact]
+        public void WorkOrderGoesToBroker()
+        {
+            Start();
+            var client = Connect();
+            client.Send(@"WORKORDER={""Id"":3,""ControllerId"":42,""UserId"":7,""Description"":""lamp out""}");
+            Assert.Equal(@"{""Id"":3,""ControllerId"":42,""UserId"":7,""Description"":""lamp out""}", Consume("workorder"));
         }
 
         [Fact]
