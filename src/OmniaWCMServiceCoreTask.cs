@@ -90,7 +90,7 @@ namespace OmniaWCMService
             }
             catch (Exception exc)
             {
-                Error(exc.Message);
+                Error("Task step failed, ex: " + exc.Message);
             }
         }
     }

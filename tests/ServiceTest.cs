@@ -96,7 +96,7 @@ namespace OmniaWCMService.Tests
             return WebSocketProtocol.CreateFromStream(stream, false, null, TimeSpan.FromSeconds(30));
         }
 
-        protected static int FreePort()
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

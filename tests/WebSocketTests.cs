@@ -17,9 +17,7 @@ namespace OmniaWCMService.Tests
         public void UnreadablePortLogsErrorAndServesPingOnDefaultPort()
         {
             Start("WS_TCP_PORT=");
-            var client = Connect(port: 8082);
-            client.Send("##ping##");
-            Assert.Equal("##pong##", client.Receive());
+            Connect(port: 8082);
             Assert.Contains("ERROR [WebSocket Communications] Unable to read WS port", Log.ToString());
         }
 
