@@ -6,6 +6,7 @@ using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
 
 using System;
 using System.Text;
+using System.Threading;
 
 using Xunit;
 
@@ -73,8 +74,31 @@ namespace OmniaWCMService.Tests
             subscribed.SendAndWait("00010000002A");
             Assert.Equal(@"{""idSender"":42,""IsRequestActive"":true}", Consume("sgdrequest"));
 
+            Broker.Value.BasicPublish(string.Empty, "sgd", null, SignalGroupData(3, 5).ToByteArray());
+
+            var data = JObject.Parse(subscribed.Receive());
+            Assert.Equal(2, (int)data["MessageId"]);
+            Assert.Equal("0000002A02010305" + "0000FF0000000000", (string)data["Body"]);
+            Assert.Null(other.Receive(500));
+        }
+
+        [Fact]
+        public void SignalGroupRequestNotRenewedFor70SecondsIsDropped()
+        {
+            Start();
+            var subscribed = Connect();
+            subscribed.SendAndWait("00010000002A");
+            Thread.Sleep(95000);
+
+            Broker.Value.BasicPublish(string.Empty, "sgd", null, SignalGroupData(3).ToByteArray());
+
+            Assert.Null(subscribed.Receive(1000));
+        }
+
+        private static MeasurementCollection SignalGroupData(params int[] states)
+        {
             var collection = new MeasurementCollection();
-            foreach (var state in new[] { 3, 5 })
+            foreach (var state in states)
             {
                 var measurement = new Measurement { MeasurementTime = Timestamp.FromDateTime(DateTime.UtcNow) };
                 measurement.Samples.Add(new Sample
@@ -85,12 +109,7 @@ namespace OmniaWCMService.Tests
                 });
                 collection.Items.Add(measurement);
             }
-            Broker.Value.BasicPublish(string.Empty, "sgd", null, collection.ToByteArray());
-
-            var data = JObject.Parse(subscribed.Receive());
-            Assert.Equal(2, (int)data["MessageId"]);
-            Assert.Equal("0000002A02010305" + "0000FF0000000000", (string)data["Body"]);
-            Assert.Null(other.Receive(500));
+            return collection;
         }
 
         [Fact]
