@@ -210,9 +210,11 @@ namespace OmniaWCMService
             try
             {
                 _bootstrap?.Stop();
+                _bootstrap = null;
             }
-            catch
+            catch (Exception exc)
             {
+                Error("Unable to stop WebSocket server, ex: " + exc.Message);
             }
         }
         #endregion

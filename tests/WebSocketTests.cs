@@ -23,6 +23,16 @@ namespace OmniaWCMService.Tests
         }
 
         [Fact]
+        public void StoppedTaskListensAgainWhenStarted()
+        {
+            Start();
+            Connect();
+            Service.taskWebSockets.Stop();
+            Service.taskWebSockets.Start();
+            Connect();
+        }
+
+        [Fact]
         public void ConnectionsInfoCountsClients()
         {
             Start();
