@@ -485,7 +485,7 @@ namespace OmniaWCMService
             }
             lock (_lockSignalGroupClients)
             {
-                signalGroupClients = new Dictionary<string, Dictionary<int, DateTime>>(_signalGroupClients);
+                signalGroupClients = _signalGroupClients.ToDictionary(x => x.Key, x => new Dictionary<int, DateTime>(x.Value));
             }
 
             if (signalGroupClients == null)
@@ -654,7 +654,7 @@ namespace OmniaWCMService
             IEnumerable<KeyValuePair<string, WS>> sessions = null;
             lock (_lockSessions)
             {
-                sessions = _sessions.Where(x => x.Value.EmergencyEnabled && x.Value.UserID == message.EmergencyStatus.UserId);
+                sessions = _sessions.Where(x => x.Value.EmergencyEnabled && x.Value.UserID == message.EmergencyStatus.UserId).ToList();
             }
 
             if (sessions != null)
@@ -693,7 +693,7 @@ namespace OmniaWCMService
             {
                 lock (_lockSessions)
                 {
-                    sessions = _sessions.Where(x => notification.UsersId.Contains(x.Value.UserID) && !sendedUserIds.Contains(x.Value.UserID));
+                    sessions = _sessions.ToList().Where(x => notification.UsersId.Contains(x.Value.UserID) && !sendedUserIds.Contains(x.Value.UserID));
                 }
 
                 foreach (var session in sessions)
@@ -721,13 +721,13 @@ namespace OmniaWCMService
         private void CheckSGDTimeouts()
         {
             var currentTime = DateTime.Now;
-            foreach (var signalGroup in _signalGroupClients.ToList())
+            lock (_lockSignalGroupClients)
             {
-                foreach (var client in new Dictionary<int, DateTime>(signalGroup.Value))
+                foreach (var signalGroup in _signalGroupClients.ToList())
                 {
-                    if ((currentTime - client.Value).TotalSeconds > 70)
+                    foreach (var client in new Dictionary<int, DateTime>(signalGroup.Value))
                     {
-                        lock (_lockSignalGroupClients)
+                        if ((currentTime - client.Value).TotalSeconds > 70)
                         {
                             _signalGroupClients[signalGroup.Key].Remove(client.Key);
                         }
