@@ -270,7 +270,10 @@ namespace OmniaWCMService
                                 _father.taskMessaging.AppendToInbox(msg);
                         }
                     }
-                    catch { }
+                    catch (Exception exc)
+                    {
+                        Warning("Unable to parse work order, ex: " + exc.Message);
+                    }
                 }
                 else if (value.StartsWith("DESKTOP="))
                 {
@@ -468,7 +471,10 @@ namespace OmniaWCMService
                     }
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                Error("Unable to send IPC message to clients, ex: " + exc.Message);
+            }
         }
 
         private void SendSignalGroupDataToClients(MeasurementCollection collection)
@@ -618,7 +624,10 @@ namespace OmniaWCMService
                     });
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                Error("Unable to send signal group data to clients, ex: " + exc.GetBaseException().Message);
+            }
         }
 
         private void SendDiagnosticStatusMessageToClients(byte[] data)
