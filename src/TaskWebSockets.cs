@@ -149,7 +149,7 @@ namespace OmniaWCMService
                 };
 
                 var socketServer = new WebSocketServer();
-                socketServer.NewMessageReceived += new SessionHandler<WebSocketSession, string>(socketServer_NewMessageReceived);
+                socketServer.NewMessageReceived += socketServer_NewMessageReceived;
                 socketServer.NewSessionConnected += socketServer_NewSessionConnected;
                 socketServer.SessionClosed += socketServer_SessionClosed;
 
@@ -310,7 +310,7 @@ namespace OmniaWCMService
                     }
                     short iClientPort = (short)session.RemoteEndPoint.Port;
                     OmniaMsgHeader.ShortToByteArray(pkt, 5, iClientPort);
-                    pkt[7] = (byte)(pkt.Length); // Len
+                    pkt[7] = (byte)pkt.Length; // Len
                     OmniaMsgHeader.IntToByteArray(pkt, 8, 0); //IPCMessageID;
                     DateTime dt = DateTime.Now;
                     OmniaMsgHeader.PutTimestamp(pkt, 12, dt);
@@ -385,8 +385,7 @@ namespace OmniaWCMService
             }
             catch (Exception exc)
             {
-                var error = $"Unable to parse new message, ex: {exc.Message}";
-                Warning(error);
+                Warning($"Unable to parse new message, ex: {exc.Message}");
             }
         }
         private void socketServer_NewSessionConnected(WebSocketSession session)
@@ -517,7 +516,7 @@ namespace OmniaWCMService
                         }
                         catch
                         {
-                            Warning($"unable to read controller id from signal group data received from message broker");
+                            Warning("unable to read controller id from signal group data received from message broker");
                         }
 
                         if (controllerId == null)
@@ -647,7 +646,6 @@ namespace OmniaWCMService
                 omniaData.LogMsg = string.Empty;
 
                 var json = JsonConvert.SerializeObject(omniaData);
-                var test = JsonConvert.DeserializeObject(json);
 
                 foreach (var ws in sessionDictionary.Values)
                 {
