@@ -532,10 +532,10 @@ namespace OmniaWCMService
                         var signalGroups = value.Where(x => x.Samples.Any(a => a.Type.Type == SampleType.SignalGroupState));
 
                         byte tiud = 0;
-                        var ints = value.Where(x => x.Samples.Any(a => a.Type.Type == SampleType.CurrentDemands));
-                        if (ints != null && ints.Count() == 1)
+                        var demands = value.Where(x => x.Samples.Any(a => a.Type.Type == SampleType.CurrentDemands));
+                        if (demands != null && demands.Count() == 1)
                         {
-                            var val = ints.First().Samples.Where(s => s.Type.Type == SampleType.CurrentDemands).First().Value.Unpack<AnyInteger>().Value;
+                            var val = demands.First().Samples.Where(s => s.Type.Type == SampleType.CurrentDemands).First().Value.Unpack<AnyInteger>().Value;
                             if (val >= 0 && val < 255)
                                 tiud = (byte)val;
                         }
